@@ -1,0 +1,9 @@
+namespace GarnoNor.Core.Interfaces;
+
+public interface IServerHealthService
+{
+    /// <summary>
+    /// Checks the server itself, separately from general connectivity.
+    /// </summary>
+    Task<bool> IsServerAvailableAsync(CancellationToken cancellationToken = default);
+}

@@ -1,0 +1,12 @@
+namespace GarnoNor.Core.Models;
+
+public enum SecureStorageAvailability
+{
+    /// <summary>
+    /// Unknown is the state before any probe has run.
+    /// </summary>
+    Unknown,
+    Available,
+    DelegationUnavailable,
+    Unavailable
+}
