@@ -14,7 +14,7 @@ public interface IConnectivityService
 
 public interface IContentCacheService
 {
-    Task<GarnoNor.Core.Models.CachedContent<T>> ReadAsync<T>(string cacheKey, CancellationToken cancellationToken = default);
+    Task<GarnoNor.Core.Models.CachedContent<T>?> ReadAsync<T>(string cacheKey, CancellationToken cancellationToken = default);
     /// <summary>
     /// The endpoint is fetched and the result is stored under cacheKey. ReadAsync serves that
     /// stored copy.

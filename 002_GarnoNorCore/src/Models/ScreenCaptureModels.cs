@@ -183,3 +183,10 @@ public sealed record SecureStorageProbeResult(
 {
     public bool IsAvailable => Availability == SecureStorageAvailability.Available;
 }
+
+public sealed class ScreenCaptureRule
+{
+    public string Id { get; init; } = string.Empty;
+    public string DisplayName { get; init; } = string.Empty;
+    public IReadOnlyList<string> ProcessNames { get; init; } = Array.Empty<string>();
+}
