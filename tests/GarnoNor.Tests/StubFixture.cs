@@ -37,17 +37,15 @@ public sealed class StubFixture : IAsyncLifetime
     public ApiService NewApi() => new(new ApiOptions { BaseUrl = BaseUrl, TimeoutSeconds = 10, RetryCount = 1 });
 
     /// <summary>
-    /// The Bale flow as the program runs it: start, open the approve page, poll, take the session.
+    /// The Bale flow as the program runs it; the approve page is opened as a browser would.
     /// </summary>
     public async Task<StoredSession> SignInAsync(ApiService api)
     {
-        var start = await api.PostAsync<BaleStartResponse>("auth/bale/start");
-        using (var browser = new HttpClient()) (await browser.GetAsync(start.StartUrl)).EnsureSuccessStatusCode();
-        var poll = await api.PostAsync<BalePollResponse>("auth/bale/poll", new { pollToken = start.PollToken });
-        Assert.True(poll.Complete);
-        var session = await api.PostAsync<StoredSession>("auth/bale/session", new { pollToken = start.PollToken });
-        api.SetAuthToken(session.Token);
-        return session;
+        using var browser = new HttpClient();
+        var session = await new BaleSignInService(api).SignInAsync(
+            async url => (await browser.GetAsync(url)).EnsureSuccessStatusCode(),
+            TimeSpan.FromMilliseconds(50));
+        return session!;
     }
 
     public async Task DisposeAsync()

@@ -68,7 +68,7 @@ public sealed class VideoPlaybackRuntime : IDisposable
             // the calling thread.
             var engine = await Task.Run(() =>
             {
-                Core.Initialize();
+                LibVLCSharp.Shared.Core.Initialize();
                 return new LibVLC(
                     "--network-caching=1400",
                     "--http-reconnect",
