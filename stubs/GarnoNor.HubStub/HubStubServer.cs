@@ -45,7 +45,7 @@ public static class HubStubServer
         api.MapGet("articles", (HttpContext c, int? page, int? per_page) =>
             Send(c, Page(state.Articles.Select(article => { var copy = article.DeepClone().AsObject(); copy.Remove("body"); return (JsonNode)copy; }), page, per_page ?? 12)));
         api.MapGet("articles/{id:long}", (HttpContext c, long id) =>
-            state.Articles.FirstOrDefault(a => (long)a["id"]! == id) is { } article ? Send(c, article) : Error(404, "مقاله پیدا نشد."));
+            state.Articles.FirstOrDefault(a => (long)a["id"]! == id) is { } article ? Send(c, Absolute(c, article, "attachments", "download_url")) : Error(404, "مقاله پیدا نشد."));
         api.MapGet("app/windows/version", (HttpContext c) =>
         {
             var version = (string)state.Seed["windows_version"]!["latest_version"]!;
@@ -135,7 +135,7 @@ public static class HubStubServer
 
         user.MapGet("messages", (HttpContext c, int? page) =>
         {
-            var result = Page(state.Messages.OrderByDescending(m => (long)m["id"]!), page, 10);
+            var result = Page(state.Messages.OrderByDescending(m => (long)m["id"]!).Select(m => (JsonNode)Absolute(c, m, null, "media_url")), page, 10);
             result["unread_count"] = state.UnreadCount;
             result["latest_id"] = state.Messages.Max(m => (long)m["id"]!);
             return Send(c, result);
@@ -145,7 +145,7 @@ public static class HubStubServer
         {
             if (state.Messages.FirstOrDefault(m => (long)m["id"]! == id) is not { } message) return Error(404, "پیام پیدا نشد.");
             message["is_read"] = true;
-            var copy = message.DeepClone().AsObject();
+            var copy = Absolute(c, message, null, "media_url");
             copy["unread_count"] = state.UnreadCount;
             return Send(c, copy);
         });
@@ -187,6 +187,21 @@ public static class HubStubServer
         var tag = "\"" + Convert.ToHexString(SHA256.HashData(body))[..16] + "\"";
         context.Response.Headers.ETag = tag;
         return context.Request.Headers.IfNoneMatch.ToString() == tag ? Results.StatusCode(304) : Results.Bytes(body, "application/json");
+    }
+
+    /// <summary>
+    /// A copy whose links (in the item, or in each entry of one of its lists) are absolute, as the
+    /// client opens them in the browser.
+    /// </summary>
+    private static JsonObject Absolute(HttpContext context, JsonObject item, string? list, string field)
+    {
+        var copy = item.DeepClone().AsObject();
+        foreach (var entry in list is null ? [copy] : copy[list]!.AsArray().Select(node => node!.AsObject()))
+        {
+            if ((string?)entry[field] is { } path && path.StartsWith('/')) entry[field] = Host(context) + path;
+        }
+
+        return copy;
     }
 
     private static JsonObject Summary(JsonObject course)

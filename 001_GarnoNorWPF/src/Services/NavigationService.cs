@@ -16,6 +16,7 @@ public sealed class NavigationService(IServiceProvider services)
         [PageKey.ArticleDetail] = typeof(ArticleDetailViewModel),
         [PageKey.Bookmarks] = typeof(BookmarksViewModel),
         [PageKey.Certificates] = typeof(CertificatesViewModel),
+        [PageKey.CourseDetail] = typeof(CourseDetailViewModel),
         [PageKey.Downloads] = typeof(DownloadsViewModel),
         [PageKey.Installments] = typeof(InstallmentsViewModel),
         [PageKey.Messages] = typeof(MessagesViewModel),
@@ -23,6 +24,7 @@ public sealed class NavigationService(IServiceProvider services)
         [PageKey.Orders] = typeof(OrdersViewModel),
         [PageKey.OrderDetail] = typeof(OrderDetailViewModel),
         [PageKey.Profile] = typeof(ProfileViewModel),
+        [PageKey.VideoPlayer] = typeof(VideoPlayerViewModel),
     };
 
     private readonly Stack<(PageKey Key, object? Parameter)> history = new();

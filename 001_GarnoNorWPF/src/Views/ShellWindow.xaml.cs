@@ -49,6 +49,7 @@ public partial class ShellWindow : Window
         this.options = options;
         navigation.Navigated += (_, _) =>
         {
+            PageHeader.DataContext = navigation.CurrentPage;
             PageHost.Content = navigation.CurrentPage;
             BackButton.IsEnabled = navigation.CanGoBack;
         };
