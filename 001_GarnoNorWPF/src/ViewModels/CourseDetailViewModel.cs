@@ -39,11 +39,29 @@ public partial class CourseDetailViewModel(
         var id = parameter is long value ? value : Convert.ToInt64(parameter);
         var key = $"public:course:{id}";
         var cached = await contentCache.ReadAsync<CourseDetail>(key);
+        if (cached is null)
+        {
+            await ApplyAsync((await contentCache.RefreshAsync<CourseDetail>(key, $"courses/{id}")).Value);
+            return;
+        }
+
         // A cached copy shows at once; the refresh then brings this user's access to the files.
-        if (cached is not null) await ApplyAsync(cached.Value);
-        var refreshed = await contentCache.RefreshAsync<CourseDetail>(key, $"courses/{id}");
-        if (cached is null || refreshed.IsModified) await ApplyAsync(refreshed.Value);
+        await ApplyAsync(cached.Value);
+        _ = RefreshInBackgroundAsync(key, id);
     });
+
+    private async Task RefreshInBackgroundAsync(string key, long id)
+    {
+        try
+        {
+            var refreshed = await contentCache.RefreshAsync<CourseDetail>(key, $"courses/{id}");
+            if (refreshed.IsModified) await ApplyAsync(refreshed.Value);
+        }
+        catch
+        {
+            // The cached course stays usable offline or while the API fails.
+        }
+    }
 
     private async Task ApplyAsync(CourseDetail detail)
     {
