@@ -21,7 +21,7 @@ public sealed class NotificationService : INotificationService
     {
         this.api = api;
         this.session = session;
-        interval = TimeSpan.FromSeconds(Math.Max(10, options.NotificationPollingIntervalSeconds));
+        interval = TimeSpan.FromSeconds(options.NotificationPollingIntervalSeconds);
         ToastNotificationManagerCompat.OnActivated += OnToastActivated;
     }
 
