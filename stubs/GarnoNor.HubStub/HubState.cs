@@ -256,23 +256,13 @@ public sealed class HubState
 
     public OfflineRecoveryManifest Sign(OfflineRecoveryManifest manifest)
     {
-        var signed = new OfflineRecoveryManifest
-        {
-            Version = manifest.Version,
-            RecoveryId = manifest.RecoveryId ?? Guid.NewGuid().ToString("N"),
-            LessonId = manifest.LessonId,
-            CourseId = manifest.CourseId,
-            Quality = manifest.Quality,
-            FileSha256 = manifest.FileSha256.ToLowerInvariant(),
-            EncryptedFileSize = manifest.EncryptedFileSize,
-            ContainerVersion = manifest.ContainerVersion,
-            RegisteredAt = DateTimeOffset.UtcNow.ToUnixTimeSeconds()
-        };
+        var recoveryId = manifest.RecoveryId ?? Guid.NewGuid().ToString("N");
+        var registeredAt = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
         return new OfflineRecoveryManifest
         {
-            Version = signed.Version, RecoveryId = signed.RecoveryId, LessonId = signed.LessonId, CourseId = signed.CourseId,
-            Quality = signed.Quality, FileSha256 = signed.FileSha256, EncryptedFileSize = signed.EncryptedFileSize,
-            ContainerVersion = signed.ContainerVersion, RegisteredAt = signed.RegisteredAt, Signature = Signature(signed)
+            Version = manifest.Version, RecoveryId = recoveryId, LessonId = manifest.LessonId, CourseId = manifest.CourseId,
+            Quality = manifest.Quality, FileSha256 = manifest.FileSha256.ToLowerInvariant(), EncryptedFileSize = manifest.EncryptedFileSize,
+            ContainerVersion = manifest.ContainerVersion, RegisteredAt = registeredAt, Signature = Signature(manifest, recoveryId, registeredAt)
         };
     }
 
@@ -307,6 +297,9 @@ public sealed class HubState
         return (Authorization(manifest.LessonId, downloadUrl), null);
     }
 
-    private static string Signature(OfflineRecoveryManifest manifest) => Convert.ToHexString(HMACSHA256.HashData(Secret, Encoding.UTF8.GetBytes(
-        $"{manifest.Version}|{manifest.RecoveryId}|{manifest.LessonId}|{manifest.CourseId}|{manifest.Quality}|{manifest.FileSha256.ToLowerInvariant()}|{manifest.EncryptedFileSize}|{manifest.ContainerVersion}|{manifest.RegisteredAt}"))).ToLowerInvariant();
+    /// <summary>
+    /// The HMAC of the manifest fields; Sign passes the recovery id and time it assigns.
+    /// </summary>
+    private static string Signature(OfflineRecoveryManifest manifest, string? recoveryId = null, long? registeredAt = null) => Convert.ToHexString(HMACSHA256.HashData(Secret, Encoding.UTF8.GetBytes(
+        $"{manifest.Version}|{recoveryId ?? manifest.RecoveryId}|{manifest.LessonId}|{manifest.CourseId}|{manifest.Quality}|{manifest.FileSha256.ToLowerInvariant()}|{manifest.EncryptedFileSize}|{manifest.ContainerVersion}|{registeredAt ?? manifest.RegisteredAt}"))).ToLowerInvariant();
 }
