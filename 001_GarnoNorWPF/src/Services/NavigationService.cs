@@ -50,5 +50,10 @@ public sealed class NavigationService(IServiceProvider services)
         await page.LoadAsync(parameter);
     }
 
+    /// <summary>
+    /// Opens the current page afresh with the parameter it was opened with, e.g. after sign-in.
+    /// </summary>
+    public Task ReloadAsync() => current is { } page ? NavigateAsync(page.Key, page.Parameter) : Task.CompletedTask;
+
     public Task GoBackAsync() => history.TryPop(out var entry) ? NavigateAsync(entry.Key, entry.Parameter) : Task.CompletedTask;
 }

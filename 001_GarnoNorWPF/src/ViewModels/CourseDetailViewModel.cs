@@ -65,7 +65,16 @@ public partial class CourseDetailViewModel(
 
     private async Task ApplyAsync(CourseDetail detail)
     {
-        var bookmarks = session.User is null ? [] : (await api.GetAsync<BookmarkPage>("bookmarks")).Ids.ToHashSet();
+        HashSet<long> bookmarks = [];
+        try
+        {
+            if (session.User is not null) bookmarks = (await api.GetAsync<BookmarkPage>("bookmarks")).Ids.ToHashSet();
+        }
+        catch
+        {
+            // Without the hub the files stay unmarked and the course still shows.
+        }
+
         var sections = new List<CourseSectionItem>();
         foreach (var section in detail.Sections)
         {
@@ -86,6 +95,20 @@ public partial class CourseDetailViewModel(
         OnPropertyChanged(nameof(Title));
         OnPropertyChanged(nameof(Description));
     }
+
+    /// <summary>
+    /// When the action has to sign the user in, the page first takes the signed-in copy of the
+    /// course, so the action goes on with this user's access to the files.
+    /// </summary>
+    private async Task<bool> SignInAsync(string reason)
+    {
+        var signedIn = session.User is not null;
+        if (!await authentication.EnsureAuthenticatedAsync(reason)) return false;
+        if (!signedIn) await ApplyAsync((await contentCache.RefreshAsync<CourseDetail>($"public:course:{Course!.Id}", $"courses/{Course.Id}")).Value);
+        return true;
+    }
+
+    private CourseFileItem Shown(CourseFileItem item) => Sections.SelectMany(section => section.Files).FirstOrDefault(file => file.File.Id == item.File.Id) ?? item;
 
     [RelayCommand]
     private Task PlayAsync(CourseFileItem item)
@@ -111,10 +134,11 @@ public partial class CourseDetailViewModel(
         ErrorMessage = string.Empty;
         try
         {
-            if (!await authentication.EnsureAuthenticatedAsync("برای دانلود جلسه وارد حساب خود شوید.")) return;
+            if (!await SignInAsync("برای دانلود جلسه وارد حساب خود شوید.")) return;
+            var quality = item.IsVideo ? item.SelectedQuality : item.File.FileType;
+            item = Shown(item);
             item.IsDownloading = true;
             var progress = new Progress<DownloadProgress>(value => item.DownloadProgressPercent = value.TotalBytes <= 0 ? 0 : (int)(value.BytesReceived * 100 / value.TotalBytes));
-            var quality = item.IsVideo ? item.SelectedQuality : item.File.FileType;
             await DownloadRecoveryCoordinator.StartAsync(
                 downloads,
                 new DownloadRequest(item.File.Id, Course!.Id, quality, item.File.Title, Course.Title, Course.CoverUrl, item.File.FileType),
@@ -142,15 +166,17 @@ public partial class CourseDetailViewModel(
     [RelayCommand]
     private Task ToggleBookmarkAsync(CourseFileItem item) => RunAsync(async () =>
     {
-        if (!await authentication.EnsureAuthenticatedAsync("برای ذخیره پارت منتخب وارد حساب خود شوید.")) return;
+        if (!await SignInAsync("برای ذخیره پارت منتخب وارد حساب خود شوید.")) return;
+        item = Shown(item);
         item.IsBookmarked = (await api.PostAsync<BookmarkToggleResponse>($"files/{item.File.Id}/bookmark")).Bookmarked;
     });
 
     [RelayCommand]
     private Task ScheduleSectionAsync(CourseSectionItem section) => RunAsync(async () =>
     {
-        if (!await authentication.EnsureAuthenticatedAsync("برای زمان‌بندی دانلود وارد حساب خود شوید.")) return;
+        if (!await SignInAsync("برای زمان‌بندی دانلود وارد حساب خود شوید.")) return;
         var quality = section.Files.FirstOrDefault(file => file.IsVideo)?.SelectedQuality ?? "1080p";
+        section = Sections.FirstOrDefault(shown => shown.Section.Id == section.Section.Id) ?? section;
         if (await scheduledDownloads.ScheduleSectionAsync(Course!, section.Section, quality))
         {
             StatusMessage = $"دانلود «{section.Section.Title}» زمان‌بندی شد؛ وضعیت آن در صفحه دانلودها دیده می‌شود.";

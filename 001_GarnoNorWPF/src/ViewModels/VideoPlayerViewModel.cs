@@ -25,6 +25,7 @@ public partial class VideoPlayerViewModel(
     private MediaPlayer? player;
     private Media? media;
     private Stream? offlineStream;
+    private bool disposed;
     [ObservableProperty] private VideoPlayerContext? context;
     [ObservableProperty] private string? textContent;
     [ObservableProperty] private bool showThumbnail = true;
@@ -54,13 +55,12 @@ public partial class VideoPlayerViewModel(
             && record is { Status: DownloadStatuses.Completed }
             && File.Exists(record.FilePath)
             && DateTimeOffset.UtcNow - record.LastValidatedAt <= TimeSpan.FromDays(Math.Max(record.MaxOfflineDays, 1));
-        var engine = await runtime.GetEngineAsync();
         var resumeSeconds = 0;
         if (IsOffline)
         {
             var (key, iv) = encryption.LoadKeySecurely(record!.KeyFilePath, device.GetDeviceEntropy());
             offlineStream = await encryption.CreateDecryptingReadStreamAsync(record.FilePath, key, iv);
-            media = new Media(engine, new StreamMediaInput(offlineStream));
+            media = new Media(await runtime.GetEngineAsync(), new StreamMediaInput(offlineStream));
         }
         else
         {
@@ -72,12 +72,13 @@ public partial class VideoPlayerViewModel(
                 return;
             }
 
-            media = new Media(engine, new Uri(playback.StreamUrl));
+            // The engine is asked for only now, so a text lesson shows without libvlc.
+            media = new Media(await runtime.GetEngineAsync(), new Uri(playback.StreamUrl));
             resumeSeconds = Context.StartFromBeginning ? 0 : playback.ResumeSeconds;
         }
 
         if (resumeSeconds > 0) media.AddOption($":start-time={resumeSeconds}");
-        player = new MediaPlayer(engine) { Hwnd = await surface.Task };
+        player = new MediaPlayer(await runtime.GetEngineAsync()) { Hwnd = await surface.Task };
         player.Playing += (_, _) => System.Windows.Application.Current?.Dispatcher.InvokeAsync(() => ShowThumbnail = false);
         player.Play(media);
     });
@@ -91,8 +92,13 @@ public partial class VideoPlayerViewModel(
     [RelayCommand]
     private Task ReturnToCourseAsync() => navigation.NavigateAsync(PageKey.CourseDetail, Context!.ReturnSectionContext?.Course.Id ?? Context.CourseId);
 
+    /// <summary>
+    /// The page is disposed when left and again by the container on exit; the second time does nothing.
+    /// </summary>
     public override void Dispose()
     {
+        if (disposed) return;
+        disposed = true;
         player?.Stop();
         player?.Dispose();
         media?.Dispose();

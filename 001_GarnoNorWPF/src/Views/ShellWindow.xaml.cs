@@ -127,9 +127,9 @@ public partial class ShellWindow : Window
     {
         try
         {
-            if (await authentication.EnsureAuthenticatedAsync("برای استفاده از امکانات حساب کاربری وارد شوید.") && navigation.CurrentPage is { } page)
+            if (await authentication.EnsureAuthenticatedAsync("برای استفاده از امکانات حساب کاربری وارد شوید."))
             {
-                await page.LoadAsync();
+                await navigation.ReloadAsync();
             }
         }
         catch (Exception exception)
