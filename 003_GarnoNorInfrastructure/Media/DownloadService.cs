@@ -32,7 +32,10 @@ public sealed class DownloadService(
     public async Task StartDownloadAsync(DownloadRequest request, IProgress<DownloadProgress> progress, CancellationToken cancellationToken)
     {
         var id = request.LessonId;
-        if (await GetDownloadAsync(id, cancellationToken) is { Status: DownloadStatuses.Completed } done && File.Exists(done.FilePath)) return;
+        var existing = await GetDownloadAsync(id, cancellationToken);
+        if (existing is { Status: DownloadStatuses.Completed } && File.Exists(existing.FilePath)) return;
+        // A resume from the Downloads page names no thumbnail: the stored one stays.
+        request = request with { ThumbnailUrl = request.ThumbnailUrl ?? existing?.ThumbnailPath };
         using var cancellation = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
         if (!active.TryAdd(id, cancellation)) return;
         pauseRequested.TryRemove(id, out _);
@@ -102,7 +105,7 @@ public sealed class DownloadService(
             }
             catch (Exception)
             {
-                // Enrolment for offline recovery is best effort; the download itself is complete.
+                // The download itself is complete; a failed enrolment is made again at the next sign-in.
             }
         }
         catch (OperationCanceledException) when (cancellation.IsCancellationRequested)
@@ -156,11 +159,11 @@ public sealed class DownloadService(
     public async Task<bool> IsDownloadedAsync(long lessonId) =>
         await GetDownloadAsync(lessonId) is { Status: DownloadStatuses.Completed } record && File.Exists(record.FilePath);
 
-    public Task<DownloadedLesson?> GetDownloadAsync(long lessonId, CancellationToken cancellationToken = default) =>
-        database.GetAsync<DownloadedLesson>(LocalDatabase.Downloads, lessonId.ToString(), cancellationToken);
+    public async Task<DownloadedLesson?> GetDownloadAsync(long lessonId, CancellationToken cancellationToken = default) =>
+        await database.GetAsync<DownloadedLesson>(LocalDatabase.Downloads, lessonId.ToString(), cancellationToken) is { } record ? WithLiveStatus(record) : null;
 
-    public Task<IReadOnlyList<DownloadedLesson>> GetDownloadsAsync(CancellationToken cancellationToken = default) =>
-        database.ListAsync<DownloadedLesson>(LocalDatabase.Downloads, cancellationToken);
+    public async Task<IReadOnlyList<DownloadedLesson>> GetDownloadsAsync(CancellationToken cancellationToken = default) =>
+        (await database.ListAsync<DownloadedLesson>(LocalDatabase.Downloads, cancellationToken)).Select(WithLiveStatus).ToList();
 
     public bool HasActiveDownloads() => !active.IsEmpty;
 
@@ -187,6 +190,13 @@ public sealed class DownloadService(
         encryption.SaveKeySecurely(keyPath, key, iv, device.GetDeviceEntropy());
         return (key, iv);
     }
+
+    /// <summary>
+    /// A record still saying downloading with nothing running in this process (the program ended
+    /// during the download) reads as paused, so it can be resumed from what the container holds.
+    /// </summary>
+    private DownloadedLesson WithLiveStatus(DownloadedLesson record) =>
+        record.Status == DownloadStatuses.Downloading && !active.ContainsKey(record.LessonId) ? record.With(new { status = DownloadStatuses.Paused }) : record;
 
     private void Report(long lessonId, IProgress<DownloadProgress> progress, DownloadProgress value)
     {

@@ -86,6 +86,29 @@ public class DownloadTests(StubFixture stub) : IClassFixture<StubFixture>
     }
 
     [Fact]
+    public async Task DownloadCutOffByTheProgramsEndReadsAsPausedAndResumesWithItsThumbnail()
+    {
+        var api = stub.NewApi();
+        await stub.SignInAsync(api);
+        var (running, _, _, _) = await InstallAsync("restart", api);
+        // The next run of the program: same database and folder, nothing downloading in it.
+        var (next, _, encryption, device) = await InstallAsync("restart", api);
+        string? seenByNextRun = null;
+        await running.StartDownloadAsync(Lesson(222) with { ThumbnailUrl = "cover.png" }, new Probe(_ =>
+        {
+            seenByNextRun ??= next.GetDownloadsAsync().Result.Single().Status;
+            running.PauseDownloadAsync(222).Wait();
+        }), CancellationToken.None);
+        Assert.Equal(DownloadStatuses.Paused, seenByNextRun);
+
+        // The Downloads page resumes with a request that names no thumbnail.
+        await next.StartDownloadAsync(Lesson(222), new Probe(_ => { }), CancellationToken.None);
+        var record = (await next.GetDownloadAsync(222))!;
+        Assert.Equal(("cover.png", DownloadStatuses.Completed), (record.ThumbnailPath, record.Status));
+        Assert.Equal(HubState.LessonBytes(222), await DecryptAsync(encryption, device, record));
+    }
+
+    [Fact]
     public async Task LessonTheUserMayNotHaveFailsWithoutARecord()
     {
         var api = stub.NewApi();

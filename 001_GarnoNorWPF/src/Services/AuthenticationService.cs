@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.Windows;
+using GarnoNor.Core.Diagnostics;
 using GarnoNor.Infrastructure.Network;
 
 namespace GarnoNor.WPF.Services;
@@ -8,7 +9,7 @@ namespace GarnoNor.WPF.Services;
 /// Asks the user to sign in through Bale when a page needs an account, opens the approval page in
 /// the browser and waits for it.
 /// </summary>
-public sealed class AuthenticationService(BaleSignInService signIn, AppSessionContext session, AccountSessionService account, GarnoNor.Core.Interfaces.INotificationService notifications)
+public sealed class AuthenticationService(BaleSignInService signIn, AppSessionContext session, AccountSessionService account, GarnoNor.Core.Interfaces.INotificationService notifications, GarnoNor.Core.Interfaces.IOfflineRecoveryService recovery)
 {
     public async Task<bool> EnsureAuthenticatedAsync(string reason)
     {
@@ -29,6 +30,8 @@ public sealed class AuthenticationService(BaleSignInService signIn, AppSessionCo
         session.User = stored.User;
         account.PublishProfile(stored.User);
         await notifications.RefreshAsync();
+        // Downloads whose recovery backup failed get it now that the hub knows the account.
+        recovery.EnrollExistingDownloadsAsync().Observe();
         return true;
     }
 }

@@ -33,7 +33,7 @@ public sealed class ScheduledDownloadPlan
 /// Plans a section's download in ScheduleDownloadWindow and, between StartAt and EndAt, downloads
 /// its files one after another through DownloadRecoveryCoordinator.
 /// </summary>
-public sealed class ScheduledDownloadService(IDownloadService downloads, LocalDatabase database)
+public sealed class ScheduledDownloadService(IDownloadService downloads, LocalDatabase database, AppSessionContext session)
 {
     private static readonly TimeSpan CheckInterval = TimeSpan.FromSeconds(30);
     private int started;
@@ -105,8 +105,11 @@ public sealed class ScheduledDownloadService(IDownloadService downloads, LocalDa
             return;
         }
 
+        // The hub needs the account: a due plan waits for sign-in.
+        if (session.User is null) return;
         plan.Status = "running";
-        using var window = new CancellationTokenSource(plan.EndAt - DateTimeOffset.Now);
+        // The timer's span stays under its limit (about 24 days here); a longer window goes on at the next check.
+        using var window = new CancellationTokenSource(TimeSpan.FromMilliseconds(Math.Min((plan.EndAt - DateTimeOffset.Now).TotalMilliseconds, int.MaxValue)));
         foreach (var file in plan.Files.Where(file => !plan.DoneLessonIds.Contains(file.LessonId)))
         {
             plan.CurrentFileTitle = file.Title;
@@ -115,6 +118,10 @@ public sealed class ScheduledDownloadService(IDownloadService downloads, LocalDa
             {
                 await DownloadRecoveryCoordinator.StartAsync(downloads, file, new Progress<DownloadProgress>(), window.Token);
                 plan.CompletedFiles++;
+            }
+            catch (OperationCanceledException) when (window.IsCancellationRequested && DateTimeOffset.Now < plan.EndAt)
+            {
+                return;
             }
             catch (OperationCanceledException)
             {
