@@ -166,11 +166,15 @@ namespace GarnoNor.WPF.Controls
                 return;
             }
 
-            // Resyncs only while the pointer is elsewhere. Changes made while it is over the
-            // viewer, including the animation's own, leave the stored offsets alone.
-            if (!scrollViewer.IsMouseOver)
+            // Resyncs after every change the animation did not make (keyboard, scrollbar drag,
+            // content resize), wherever the pointer is. The animation's own changes land on its
+            // current value and leave the stored offsets alone.
+            if (Math.Abs(scrollViewer.VerticalOffset - GetAnimatedOffset(scrollViewer)) > 0.5)
             {
                 SetAnimatedOffset(scrollViewer, scrollViewer.VerticalOffset);
+                // A held animation overrides the local value; dropping it lets the next notch start
+                // from the real offset instead of snapping back.
+                scrollViewer.BeginAnimation(AnimatedOffsetProperty, null);
                 SetTargetOffset(scrollViewer, scrollViewer.VerticalOffset);
             }
         }

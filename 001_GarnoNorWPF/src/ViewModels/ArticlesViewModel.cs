@@ -58,7 +58,8 @@ public partial class ArticlesViewModel : PageViewModel
         try
         {
             var refreshed = await _contentCache.RefreshAsync<ArticlePage>(key, $"articles?per_page=12&page={page}");
-            if (refreshed.IsModified)
+            // Applied only while this page is still shown, so a late refresh leaves a newer page.
+            if (refreshed.IsModified && CurrentPage == page)
             {
                 Apply(refreshed.Value);
             }
