@@ -31,9 +31,7 @@ public interface IApiService
         string? entityTag = null,
         CancellationToken cancellationToken = default)
     {
-        // Discarding the tag keeps the parameter visibly consumed; the fallback always performs a
-        // full GET whatever tag is passed.
-        _ = entityTag;
+        // The fallback always performs a full GET whatever tag is passed.
         var value = await GetAsync<TResponse>(endpoint, cancellationToken);
         // The false flag and null tag tell callers no conditional request happened, so they must
         // treat the value as fresh and keep no tag.

@@ -707,7 +707,7 @@ public static partial class RichTextBehavior
         // logical one.
         if (current is FrameworkElement element) return element.Parent ?? TryVisualParent(element);
         // Content elements such as Run are not visuals, so only their logical parent is followed.
-        if (current is FrameworkContentElement element2) return element2.Parent;
+        if (current is FrameworkContentElement contentElement) return contentElement.Parent;
         return TryVisualParent(current);
     }
 

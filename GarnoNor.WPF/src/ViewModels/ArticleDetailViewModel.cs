@@ -82,7 +82,7 @@ public partial class ArticleDetailViewModel : PageViewModel
         if (string.IsNullOrWhiteSpace(attachment.DownloadUrl)) return;
         // Only http and https reach the shell, so file paths or other schemes are never launched.
         if (!IsWebUrl(attachment.DownloadUrl)) return;
-        System.Diagnostics.Process.Start(new ProcessStartInfo(attachment.DownloadUrl) { UseShellExecute = true });
+        Process.Start(new ProcessStartInfo(attachment.DownloadUrl) { UseShellExecute = true });
     }
 
     private static bool IsWebUrl(string url) =>

@@ -1,8 +1,11 @@
 using System;
+using System.Collections.ObjectModel;
 using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
 using GarnoNor.Core.Interfaces;
 using GarnoNor.Core.Models;
+using GarnoNor.WPF.Services;
 
 namespace GarnoNor.WPF.ViewModels
 {
@@ -38,14 +41,14 @@ namespace GarnoNor.WPF.ViewModels
     public partial class OrdersViewModel : PageViewModel
     {
         private readonly IApiService api;
-        private readonly GarnoNor.WPF.Services.NavigationService navigation;
+        private readonly NavigationService navigation;
         public override string Title => "خریدها";
         public override string Description => "سفارش‌ها و رسیدهای پرداخت";
-        public System.Collections.ObjectModel.ObservableCollection<OrderItem> Orders { get; }
+        public ObservableCollection<OrderItem> Orders { get; }
         [ObservableProperty] private int currentPage = 1;
         [ObservableProperty] private int lastPage = 1;
 
-        public OrdersViewModel(IApiService api, GarnoNor.WPF.Services.NavigationService navigation)
+        public OrdersViewModel(IApiService api, NavigationService navigation)
         { this.api = api; this.navigation = navigation; Orders = new(); }
 
         public override Task LoadAsync(object parameter = null) => RunAsync(LoadPageAsync);
@@ -59,13 +62,13 @@ namespace GarnoNor.WPF.ViewModels
             LastPage = Math.Max(1, result.LastPage);
         }
 
-        [CommunityToolkit.Mvvm.Input.RelayCommand]
-        private Task OpenAsync(OrderItem order) => navigation.NavigateAsync(GarnoNor.WPF.Services.PageKey.OrderDetail, order.Id, true);
-        [CommunityToolkit.Mvvm.Input.RelayCommand]
+        [RelayCommand]
+        private Task OpenAsync(OrderItem order) => navigation.NavigateAsync(PageKey.OrderDetail, order.Id, true);
+        [RelayCommand]
         private async Task NextPageAsync() { if (CurrentPage < LastPage) { CurrentPage++; await RunAsync(LoadPageAsync); } }
-        [CommunityToolkit.Mvvm.Input.RelayCommand]
+        [RelayCommand]
         private async Task PreviousPageAsync() { if (CurrentPage > 1) { CurrentPage--; await RunAsync(LoadPageAsync); } }
-        [CommunityToolkit.Mvvm.Input.RelayCommand]
+        [RelayCommand]
         private Task RefreshAsync() => RunAsync(LoadPageAsync);
     }
 }

@@ -25,7 +25,7 @@ public class ScheduledDownloadItemViewModel : ObservableObject
     /// Only completed files count toward progress, failed ones do not. With integer division, 2 of
     /// 3 files shows 66.
     /// </summary>
-    public int ProgressPercent => TotalFiles <= 0 ? 0 : (int)Math.Clamp(CompletedFiles * 100 / TotalFiles, 0, 100);
+    public int ProgressPercent => TotalFiles <= 0 ? 0 : Math.Clamp(CompletedFiles * 100 / TotalFiles, 0, 100);
     public string StatusTitle => Status switch { "running" => "در حال اجرا", "completed" => "کامل شد", "expired" => "بازه پایان یافت", "failed" => "پایان با خطا", "canceled" => "غیرفعال شد", _ => "در انتظار شروع" };
     public string CountTitle => $"{ToPersian(CompletedFiles)} از {ToPersian(TotalFiles)} فایل";
     public string FailedTitle => FailedFiles <= 0 ? "بدون خطا" : $"{ToPersian(FailedFiles)} خطا";
